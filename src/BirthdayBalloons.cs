@@ -4,6 +4,11 @@ using UnityEngine;
 
 namespace RepoPvp;
 
+/// <summary>
+/// What the balloon key would do now. Sent as one byte, so the values stay 0 to 4.
+/// </summary>
+internal enum BalloonState { Ready, Cooldown, Placing, NoSpace, Busy }
+
 // Keeps native balloon recovery and prevents free placement. The marker exists
 // only on the host-owned Birthday Boy.
 internal sealed class BirthdayBalloons : MonoBehaviour

@@ -11,6 +11,11 @@ internal static class ControlRules
     internal const float PulsePeriod = 2.5f;
     internal const float PulseDuration = 0.45f;
     internal const float PulseRadius = 8f;
+    /// <summary>
+    /// The two action keys, sent as one byte: the primary attack and the secondary action.
+    /// </summary>
+    internal const byte Primary = 0;
+    internal const byte Secondary = 1;
 
     /// <summary>
     /// Both stamps are milliseconds. A send stamp later than now counts as zero elapsed, so the
@@ -35,7 +40,7 @@ internal static class ControlRules
         // A near-zero-length segment is treated as a point: the range stays 0..1 and only the
         // distance decides.
         if (lengthSquared < 0.0000001f) return distanceSquared <= PulseRadius * PulseRadius;
-        var center = ((dot * dot) - (lengthSquared * ((distanceSquared - (PulseRadius * PulseRadius))))) / lengthSquared;
+        var center = (dot * dot) - (lengthSquared * (distanceSquared - (PulseRadius * PulseRadius)));
         // A negative value has no real root, so the segment never comes within range.
         if (center < 0f) return false;
         var spread = Math.Sqrt(center);

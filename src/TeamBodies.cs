@@ -136,6 +136,11 @@ namespace RepoPvp {
         internal void Reset(int mob, int epoch) { Mob = mob; Epoch = epoch; MoveX = MoveY = Yaw = Pitch = NextActionAt = 0f; LastInputAt = -100f; LastInputSequence = LastActionSequence = 0; }
     }
 
+    /// <summary>
+    /// The outcome of a team toggle: a bad request, a pilot who left, a full team, or a new pilot.
+    /// </summary>
+    internal enum TeamChoice { Invalid, Left, Full, Joined }
+
     internal sealed class TeamRoster {
         /// <summary>
         /// Sorted by actor number. First, Snapshot order and the trimming in Reconcile depend on
