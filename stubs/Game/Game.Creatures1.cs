@@ -1,19 +1,20 @@
 // Stand-in for the host game's creature controllers, first half (EnemyAnimal .. EnemyHunter): each holds its state
 // enum, its native setter, its vision callback and the fields, checks and per-frame steps the plug-in relies on.
 // No AI decides by itself here: states change through the setters (the host's `ai` command, the plug-in, vision).
+// An action once started plays out natively (timed follow-on states on CreatureBrain, see Game.Creatures2.cs).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
 
-public class EnemyAnimal : MonoBehaviour
+public class EnemyAnimal : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, GoToPlayer, PlayerNotice, WreakHavoc }
+    public enum State { Idle, Roam, Investigate, GoToPlayer, PlayerNotice, WreakHavoc, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state) { currentState = _state; }
+    public void UpdateState(State _state) { currentState = _state; Began(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnVision()
@@ -23,9 +24,16 @@ public class EnemyAnimal : MonoBehaviour
         playerTarget = EnemyKit.Seen(this);
         UpdateState(State.PlayerNotice);
     }
+
+    // The notice turns into the charge; the havoc wears off.
+    protected override void Step()
+    {
+        if (currentState == State.PlayerNotice && Done(1f)) UpdateState(State.GoToPlayer);
+        else if (currentState == State.WreakHavoc && Done(2f)) UpdateState(State.Idle);
+    }
 }
 
-public class EnemyBang : MonoBehaviour
+public class EnemyBang : CreatureBrain
 {
     public enum State { Spawn, Idle, Roam, FuseDelay, Fuse }
     public State currentState;
@@ -37,8 +45,16 @@ public class EnemyBang : MonoBehaviour
     public void UpdateState(State _state)
     {
         currentState = _state;
+        Began();
         if (_state is State.FuseDelay or State.Fuse) fuseActive = true;
-        else if (_state == State.Spawn) fuseActive = false;
+        else if (_state is State.Spawn or State.Idle) fuseActive = false;
+    }
+
+    // The lit fuse burns down, then the bang is over.
+    protected override void Step()
+    {
+        if (currentState == State.FuseDelay && Done(1f)) UpdateState(State.Fuse);
+        else if (currentState == State.Fuse && Done(2f)) UpdateState(State.Idle);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -50,9 +66,9 @@ public class EnemyBang : MonoBehaviour
     }
 }
 
-public class EnemyBeamer : MonoBehaviour
+public class EnemyBeamer : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, Seek, MeleeStart, Melee, AttackStart, Attack, AttackEnd }
+    public enum State { Idle, Roam, Investigate, Seek, MeleeStart, Melee, AttackStart, Attack, AttackEnd, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
     public Transform aimVerticalTransform;
@@ -63,8 +79,9 @@ public class EnemyBeamer : MonoBehaviour
     public Quaternion aimHorizontalTarget = Quaternion.identity;
     public Quaternion aimVerticalTarget = Quaternion.identity;
 
-    private void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         aimVerticalTransform = EnemyKit.Child(transform, "AimVertical", new Vector3(0f, 1.4f, 0f));
         laserStartTransform = EnemyKit.Child(aimVerticalTransform, "LaserStart", new Vector3(0f, 0f, 0.4f));
         laserRayTransform = EnemyKit.Child(aimVerticalTransform, "LaserRay", new Vector3(0f, 0f, 0.4f));
@@ -74,6 +91,7 @@ public class EnemyBeamer : MonoBehaviour
     public void UpdateState(State _state)
     {
         currentState = _state;
+        Began();
         if (_state == State.Attack) laserCooldown = laserCooldownTime;
     }
 
@@ -90,9 +108,14 @@ public class EnemyBeamer : MonoBehaviour
         else if (currentState != State.Seek) UpdateState(State.Seek);
     }
 
-    private void Update()
+    // A started swing or laser plays out, then the clown rests.
+    protected override void Step()
     {
         if (laserCooldown > 0f) laserCooldown -= Time.deltaTime;
+        if (currentState == State.MeleeStart && Done(0.5f)) UpdateState(State.Melee);
+        else if (currentState == State.AttackStart && Done(1f)) UpdateState(State.Attack);
+        else if (currentState == State.Attack && Done(2f)) UpdateState(State.AttackEnd);
+        else if (currentState is State.Melee or State.AttackEnd && Done(1f)) UpdateState(State.Idle);
         if (currentState is not (State.AttackStart or State.Attack or State.AttackEnd)) return;
         if (playerTarget) aimHorizontalTarget = EnemyKit.FaceYaw(transform.position, playerTarget.transform.position);
         RotationLogic();
@@ -117,7 +140,7 @@ public class EnemyBeamer : MonoBehaviour
     }
 }
 
-public class EnemyBirthdayBoy : MonoBehaviour
+public class EnemyBirthdayBoy : CreatureBrain
 {
     public enum State
     {
@@ -129,12 +152,12 @@ public class EnemyBirthdayBoy : MonoBehaviour
     public List<Transform> balloonSpawnPoints = new List<Transform>();
     public List<GameObject> balloons = new List<GameObject>();
     public bool SkipStateImpulse;
-    public bool stateImpulse;
     public Quaternion rotationTarget = Quaternion.identity;
     private Vector3 lastPosition;
 
-    private void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         for (var i = 0; i < 4; i++)
             balloonSpawnPoints.Add(EnemyKit.Child(transform, "BalloonPoint" + i,
                 new Vector3(i == 0 ? 1.2f : i == 1 ? -1.2f : 0f, 1.2f, i == 2 ? 1.2f : i == 3 ? -1.2f : 0f)));
@@ -147,6 +170,7 @@ public class EnemyBirthdayBoy : MonoBehaviour
     public void UpdateState(State _state)
     {
         currentState = _state;
+        Began();
         stateImpulse = !SkipStateImpulse;
         SkipStateImpulse = false;
         if (_state != State.PlaceBalloon || !stateImpulse) return;
@@ -195,7 +219,12 @@ public class EnemyBirthdayBoy : MonoBehaviour
         return false;
     }
 
-    private void Update() { RotationLogic(); }
+    // Placing the balloons takes a while, then the boy stands idle.
+    protected override void Step()
+    {
+        RotationLogic();
+        if (currentState == State.PlaceBalloon && Done(2f)) UpdateState(State.Idle);
+    }
 
     // Faces the way it walks.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -211,24 +240,25 @@ public class EnemyBirthdayBoy : MonoBehaviour
 
 public class EnemyBombThrowerHead : MonoBehaviour { }
 
-public class EnemyBombThrower : MonoBehaviour
+public class EnemyBombThrower : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, GotoPlayer, BackAwayPlayer, Melee, Attack }
+    public enum State { Idle, Roam, Investigate, GotoPlayer, BackAwayPlayer, Melee, Attack, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
     public EnemyBombThrowerHead head;
     public float meleeCooldown;
     public float headGrowTimer;
 
-    private void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         var part = EnemyKit.Child(transform, "Head", new Vector3(0f, 1.4f, 0f)).gameObject;
         EnemyKit.Shape(part);
         head = part.AddComponent<EnemyBombThrowerHead>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetState(State _state) { currentState = _state; }
+    public void SetState(State _state) { currentState = _state; Began(); }
 
     public void UpdatePlayerTarget(PlayerAvatar _player) { playerTarget = _player; }
 
@@ -240,10 +270,12 @@ public class EnemyBombThrower : MonoBehaviour
         SetState(State.GotoPlayer);
     }
 
-    private void Update()
+    // A strike or a throw plays out, then the thrower rests.
+    protected override void Step()
     {
         if (meleeCooldown > 0f) meleeCooldown -= Time.deltaTime;
         if (headGrowTimer > 0f) headGrowTimer -= Time.deltaTime;
+        if (currentState == State.Melee && Done(1f) || currentState == State.Attack && Done(1.5f)) SetState(State.Idle);
     }
 
     // Throws the grown head when the target stands 4-6 m away or the thrower is standing still.
@@ -270,14 +302,21 @@ public class EnemyBombThrower : MonoBehaviour
     }
 }
 
-public class EnemyBowtie : MonoBehaviour
+public class EnemyBowtie : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, PlayerNotice, Yell }
+    public enum State { Idle, Roam, Investigate, PlayerNotice, Yell, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state) { currentState = _state; }
+    public void UpdateState(State _state) { currentState = _state; Began(); }
+
+    // The notice turns into the yell, which dies down.
+    protected override void Step()
+    {
+        if (currentState == State.PlayerNotice && Done(1f)) UpdateState(State.Yell);
+        else if (currentState == State.Yell && Done(2f)) UpdateState(State.Idle);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnVision()
@@ -317,7 +356,7 @@ public class EnemyCeilingEye : MonoBehaviour
 
 public class EnemyDuck : MonoBehaviour
 {
-    public enum State { Idle, Roam, Investigate, GoToPlayer, GoToPlayerUnder, GoToPlayerOver, AttackStart, ChaseTowards, ChaseNavmesh }
+    public enum State { Idle, Roam, Investigate, GoToPlayer, GoToPlayerUnder, GoToPlayerOver, AttackStart, ChaseTowards, ChaseNavmesh, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
     public Quaternion rotationTarget = Quaternion.identity;
@@ -386,14 +425,17 @@ public class EnemyElsa : MonoBehaviour
     }
 }
 
-public class EnemyFloater : MonoBehaviour
+public class EnemyFloater : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, GoToPlayer, Sneak, ChargeAttack }
+    public enum State { Idle, Roam, Investigate, GoToPlayer, Sneak, ChargeAttack, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state) { currentState = _state; }
+    public void UpdateState(State _state) { currentState = _state; Began(); }
+
+    // The charged telekinesis plays out.
+    protected override void Step() { if (currentState == State.ChargeAttack && Done(2f)) UpdateState(State.Idle); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnVision()
@@ -404,7 +446,7 @@ public class EnemyFloater : MonoBehaviour
     }
 }
 
-public class EnemyGnome : MonoBehaviour
+public class EnemyGnome : CreatureBrain
 {
     public enum State { Spawn, Idle, Move, AttackMove, NoticeDelay, Notice, MoveBack, Attack, MoveUnder, MoveOver, AttackDone }
     public State currentState;
@@ -416,6 +458,7 @@ public class EnemyGnome : MonoBehaviour
     public void UpdateState(State _state)
     {
         currentState = _state;
+        Began();
         if (_state == State.Attack) attackCooldown = 2f;
     }
 
@@ -427,7 +470,16 @@ public class EnemyGnome : MonoBehaviour
         UpdateState(State.NoticeDelay);
     }
 
-    private void Update() { if (attackCooldown > 0f) attackCooldown -= Time.deltaTime; }
+    // The noticed group attack plays out step by step, then the gnome moves on.
+    protected override void Step()
+    {
+        if (attackCooldown > 0f) attackCooldown -= Time.deltaTime;
+        if (currentState == State.NoticeDelay && Done(0.5f)) UpdateState(State.Notice);
+        else if (currentState == State.Notice && Done(0.5f)) UpdateState(State.AttackMove);
+        else if (currentState == State.AttackMove && Done(1f)) UpdateState(State.Attack);
+        else if (currentState == State.Attack && Done(0.5f)) UpdateState(State.AttackDone);
+        else if (currentState == State.AttackDone && Done(0.5f)) UpdateState(State.Move);
+    }
 }
 
 public class EnemyHeadAnimationSystem : MonoBehaviour
@@ -442,23 +494,27 @@ public class EnemyHeadAnimationSystem : MonoBehaviour
     {
         bites++;
         lastBiteTime = Time.time;
+        var parent = GetComponentInParent<EnemyParent>();
+        Engine.Print((parent ? parent.name : name) + " bites");
     }
 }
 
 // The Headman: no state field of its own; its state is Enemy.CurrentState.
-public class EnemyHeadController : MonoBehaviour
+public class EnemyHeadController : CreatureBrain
 {
     public EnemyHeadAnimationSystem AnimationSystem;
     public PlayerAvatar playerTarget;
-    private Enemy enemy;
 
-    private void Awake()
+    protected override void Awake()
     {
-        enemy = GetComponentInParent<Enemy>();
+        base.Awake();
         AnimationSystem = EnemyKit.Child(transform, "HeadAnimation", new Vector3(0f, 1.2f, 0f)).gameObject.AddComponent<EnemyHeadAnimationSystem>();
     }
 
-    public void UpdateState(EnemyState _state) { enemy.CurrentState = _state; }
+    public void UpdateState(EnemyState _state) { enemy.CurrentState = _state; Began(); }
+
+    // The begun chase turns into the chase itself.
+    protected override void Step() { if (enemy.CurrentState == EnemyState.ChaseBegin && Done(1f)) UpdateState(EnemyState.Chase); }
 
     // A chasing head keeps its new target; a calmer one begins the chase.
     public void OnVision()
@@ -471,12 +527,12 @@ public class EnemyHeadController : MonoBehaviour
     }
 }
 
-public class EnemyHeadGrabber : MonoBehaviour
+public class EnemyHeadGrabber : CreatureBrain
 {
     public enum State
     {
         Idle, IdleBreaker, Roam, RoamFast, Investigate, InvestigateFast, GotoPlayer, GotoHead, GotoHeadOver, BackToNavmesh,
-        GrabHead, ReleaseHead, Attack
+        GrabHead, ReleaseHead, Attack, Leave
     }
     public State currentState;
     public PlayerAvatar playerTarget;
@@ -489,6 +545,7 @@ public class EnemyHeadGrabber : MonoBehaviour
     public void UpdateState(State _state)
     {
         currentState = _state;
+        Began();
         if (_state == State.GrabHead && headTarget) headTargetActive = true;
         if (_state != State.ReleaseHead) return;
         headTargetActive = false;
@@ -504,7 +561,24 @@ public class EnemyHeadGrabber : MonoBehaviour
         UpdateState(State.GotoPlayer);
     }
 
-    private void Update() { if (headTargetCooldown > 0f) headTargetCooldown -= Time.deltaTime; }
+    // Going for a head walks to it and takes it within a metre; a pounce, a grab or a release plays out.
+    protected override void Step()
+    {
+        if (headTargetCooldown > 0f) headTargetCooldown -= Time.deltaTime;
+        if (currentState == State.GotoHead)
+        {
+            if (!headTarget) UpdateState(State.Idle);
+            else if (Flat(headTarget.transform.position, EnemyKit.Body(this)) < 1f) UpdateState(State.GrabHead);
+            else if (stateImpulse)
+            {
+                stateImpulse = false;
+                var navigation = GetComponent<EnemyNavMeshAgent>();
+                if (navigation) navigation.SetDestination(headTarget.transform.position);
+            }
+        }
+        else if (currentState == State.Attack && Done(1f) || currentState is State.GrabHead or State.ReleaseHead && Done(0.5f))
+            UpdateState(State.Idle);
+    }
 
     public void UpdatePlayerTarget(PlayerAvatar _player) { playerTarget = _player; }
     public void UpdateHeadTarget(PlayerDeathHead _head) { headTarget = _head; }
@@ -560,7 +634,7 @@ public class EnemyHeadGrabber : MonoBehaviour
     }
 }
 
-public class EnemyHeartHugger : MonoBehaviour
+public class EnemyHeartHugger : CreatureBrain
 {
     public enum State { Idle, Roam, Investigate, InvestigateSet, AggroStart, Aggro, LureStart, Lure, LureStop, ChompGasp }
     public class PlayerInGas
@@ -578,13 +652,18 @@ public class EnemyHeartHugger : MonoBehaviour
     public float gasRadius = 8f;
     public float gasPull = 1.5f;
 
-    private void Awake() { headCenterTransform = EnemyKit.Child(transform, "HeadCenter", new Vector3(0f, 0.2f, 0f)); }
+    protected override void Awake()
+    {
+        base.Awake();
+        headCenterTransform = EnemyKit.Child(transform, "HeadCenter", new Vector3(0f, 0.2f, 0f));
+    }
 
     // InvestigateSet burrows toward investigatePosition.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StateSet(State _state)
     {
         currentState = _state;
+        Began();
         if (_state != State.Lure) playersInGas.Clear();
         if (_state == State.Idle) currentTarget = null;
         var navigation = GetComponent<EnemyNavMeshAgent>();
@@ -606,9 +685,15 @@ public class EnemyHeartHugger : MonoBehaviour
         return headCenterTransform.position + forward.normalized * 1.5f;
     }
 
-    // While luring, survivors in the gas are caught and drift toward the mouth.
-    private void Update()
+    // Aggro turns into the wait for the lure and released gas into the lure; a stopped lure, a chomp or an arrived
+    // burrow ends in rest. While luring, survivors in the gas are caught and drift toward the mouth.
+    protected override void Step()
     {
+        var agent = GetComponent<NavMeshAgent>();
+        if (currentState == State.AggroStart && Done(1f)) StateSet(State.Aggro);
+        else if (currentState == State.LureStart && Done(1f)) StateSet(State.Lure);
+        else if (currentState == State.LureStop && Done(1f) || currentState == State.ChompGasp && Done(1.5f)
+                 || currentState == State.InvestigateSet && Done(0.5f) && !(agent && agent.hasPath)) StateSet(State.Idle);
         if (currentState != State.Lure) return;
         playersInGas.Clear();
         var mouth = MouthPoint();
@@ -623,14 +708,21 @@ public class EnemyHeartHugger : MonoBehaviour
     }
 }
 
-public class EnemyHidden : MonoBehaviour
+public class EnemyHidden : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, PlayerGoTo, PlayerPickup, PlayerMove, PlayerRelease }
+    public enum State { Idle, Roam, Investigate, PlayerGoTo, PlayerPickup, PlayerMove, PlayerRelease, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state) { currentState = _state; }
+    public void UpdateState(State _state) { currentState = _state; Began(); }
+
+    // The pickup turns into carrying; a release plays out.
+    protected override void Step()
+    {
+        if (currentState == State.PlayerPickup && Done(1f)) UpdateState(State.PlayerMove);
+        else if (currentState == State.PlayerRelease && Done(1f)) UpdateState(State.Idle);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnVision()
@@ -641,11 +733,10 @@ public class EnemyHidden : MonoBehaviour
     }
 }
 
-public class EnemyHunter : MonoBehaviour
+public class EnemyHunter : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, InvestigateWalk, Aim, Shoot, ShootEnd }
+    public enum State { Idle, Roam, Investigate, InvestigateWalk, Aim, Shoot, ShootEnd, Leave }
     public State currentState;
-    public bool stateImpulse;
     public Vector3 investigatePoint;
     public int shotsFired;
 
@@ -654,9 +745,11 @@ public class EnemyHunter : MonoBehaviour
     public void UpdateState(State _state)
     {
         currentState = _state;
-        stateImpulse = true;
+        Began();
         if (_state is State.Aim or State.Shoot) transform.rotation = EnemyKit.FaceYaw(transform.position, investigatePoint);
-        if (_state == State.Shoot) shotsFired++;
+        if (_state != State.Shoot) return;
+        shotsFired++;
+        Engine.Print((Parent ? Parent.name : name) + " shoots toward " + EnemyKit.Format(investigatePoint));
     }
 
     // The hunter hears: it turns to investigate the sound.
@@ -669,5 +762,11 @@ public class EnemyHunter : MonoBehaviour
         UpdateState(State.Investigate);
     }
 
-    private void Update() { stateImpulse = false; }
+    // The aim turns into the shot, and the gun cycles before the hunter rests.
+    protected override void Step()
+    {
+        if (currentState == State.Aim && Done(1f)) UpdateState(State.Shoot);
+        else if (currentState == State.Shoot && Done(0.3f)) UpdateState(State.ShootEnd);
+        else if (currentState == State.ShootEnd && Done(1f)) UpdateState(State.Idle);
+    }
 }

@@ -263,7 +263,7 @@ public class EnemyOogly : CreatureBrain
 
 public class EnemyRobe : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, SeekPlayer, TargetPlayer, Attack }
+    public enum State { Idle, Roam, Investigate, SeekPlayer, TargetPlayer, Attack, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
     public Quaternion rotationTarget = Quaternion.identity;
@@ -308,7 +308,7 @@ public class EnemyRobe : CreatureBrain
 
 public class EnemyRunner : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, SeekPlayer, Sneak, Notice, AttackPlayer }
+    public enum State { Idle, Roam, Investigate, SeekPlayer, Sneak, Notice, AttackPlayer, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
     public Quaternion rotationTarget = Quaternion.identity;
@@ -405,7 +405,7 @@ public class EnemySlowMouthAttaching : MonoBehaviour { }
 
 public class EnemySlowMouth : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, GoToPlayer, GoToPlayerUnder, GoToPlayerOver, Attack, Attached, Puke, Detach, IdlePuke }
+    public enum State { Idle, Roam, Investigate, GoToPlayer, GoToPlayerUnder, GoToPlayerOver, Attack, Attached, Puke, Detach, IdlePuke, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
     public Transform centerTransform;
@@ -487,7 +487,7 @@ public class EnemySlowMouth : CreatureBrain
 
 public class EnemySlowWalker : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, GoToPlayer, Sneak, Attack, StuckAttack, LookUnderAttack }
+    public enum State { Idle, Roam, Investigate, GoToPlayer, Sneak, Attack, StuckAttack, LookUnderAttack, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
 
@@ -516,7 +516,7 @@ public class EnemySnatcher : CreatureBrain
     public enum State
     {
         Idle, Roam, Investigate, Search, Chase, Frustrated, LookUnder, CeilingRoam, BackKickApproach, BackKickCharge,
-        FrontPunch, TongueAttackTell, TongueAttack
+        FrontPunch, TongueAttackTell, TongueAttack, Leave
     }
     public State currentState;
     public PlayerAvatar playerTarget;
@@ -629,7 +629,8 @@ public class EnemySnatcher : CreatureBrain
         return true;
     }
 
-    // Every half second an alerted snatcher feels for a survivor close behind it and kicks.
+    // The native kick sense (no AI here calls it by itself): every half second it feels for a survivor close behind
+    // and kicks.
     [MethodImpl(NI)]
     public void BackKickSenseTick()
     {
@@ -666,11 +667,6 @@ public class EnemySnatcher : CreatureBrain
         var agent = GetComponent<NavMeshAgent>();
         switch (currentState)
         {
-            case State.Chase:
-            case State.Search:
-            case State.Frustrated:
-                BackKickSenseTick();
-                break;
             case State.CeilingRoam:
                 if (agent && !agent.hasPath) CeilingDestinationSet();
                 break;
@@ -700,7 +696,7 @@ public class EnemySnatcher : CreatureBrain
 
 public class EnemySpinny : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, PlayerNotice, GoToPlayer, WaitForRoulette, Roulette }
+    public enum State { Idle, Roam, Investigate, PlayerNotice, GoToPlayer, WaitForRoulette, Roulette, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
     public Quaternion rouletteRotation = Quaternion.identity;
@@ -961,7 +957,7 @@ public class EnemyTick : CreatureBrain
 
 public class EnemyTricycle : CreatureBrain
 {
-    public enum State { Idle, IdleBreaker, Roam, RoamAggro, BellRing, BellRing2, BellRing3, StateBeforeAttack, Attack }
+    public enum State { Idle, IdleBreaker, Roam, RoamAggro, BellRing, BellRing2, BellRing3, StateBeforeAttack, Attack, Leave }
     public State currentState;
     public PlayerAvatar isBlockedByPlayerAvatar;
     public float attackCooldown;
@@ -977,7 +973,7 @@ public class EnemyTricycle : CreatureBrain
         UpdateState(State.BellRing);
     }
 
-    // Three rings of the bell, then the charge at the survivor in the way (the nearest within 10 m).
+    // Three rings of the bell, then the charge at the survivor in the way (within 10 m), else back to roaming.
     protected override void Step()
     {
         if (attackCooldown > 0f) attackCooldown -= Time.deltaTime;
@@ -991,9 +987,7 @@ public class EnemyTricycle : CreatureBrain
                 if (Done(0.7f)) UpdateState(State.BellRing3);
                 break;
             case State.BellRing3:
-                if (!Done(0.7f)) break;
-                if (!target || Distance(target) > 10f) isBlockedByPlayerAvatar = EnemyKit.Closest(this, 10f);
-                UpdateState(isBlockedByPlayerAvatar ? State.StateBeforeAttack : State.Roam);
+                if (Done(0.7f)) UpdateState(target && Distance(target) <= 10f ? State.StateBeforeAttack : State.Roam);
                 break;
             case State.StateBeforeAttack:
                 if (target) Face(target.transform.position);
@@ -1011,7 +1005,7 @@ public class EnemyTricycle : CreatureBrain
 
 public class EnemyTumbler : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, MoveToPlayer, Tell, Tumble }
+    public enum State { Idle, Roam, Investigate, MoveToPlayer, Tell, Tumble, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
 
@@ -1044,7 +1038,7 @@ public class EnemyTumbler : CreatureBrain
 
 public class EnemyUpscream : CreatureBrain
 {
-    public enum State { Idle, IdleBreak, Roam, Investigate, GoToPlayer, Attack }
+    public enum State { Idle, IdleBreak, Roam, Investigate, GoToPlayer, Attack, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
 
@@ -1070,7 +1064,7 @@ public class EnemyUpscream : CreatureBrain
 
 public class EnemyValuableThrower : CreatureBrain
 {
-    public enum State { Idle, Roam, Investigate, GoToTarget, EquipItem, HoldingItem, TargetPlayer, Throw }
+    public enum State { Idle, Roam, Investigate, GoToTarget, EquipItem, HoldingItem, TargetPlayer, Throw, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
     public PhysGrabObject valuableTarget;

@@ -74,19 +74,6 @@ internal static class EnemyKit
 
     internal static Quaternion FaceYaw(Vector3 from, Vector3 to) => Quaternion.Euler(0f, Yaw(to - from), 0f);
 
-    // The closest survivor to the body within range, or null.
-    internal static PlayerAvatar Closest(Component c, float range)
-    {
-        PlayerAvatar best = null;
-        var origin = Body(c);
-        foreach (var player in Survivors())
-        {
-            var d = Vector3.Distance(origin, player.transform.position);
-            if (d <= range) { best = player; range = d; }
-        }
-        return best;
-    }
-
     internal static FieldInfo StateField(Type type)
     {
         for (; type != null; type = type.BaseType)
@@ -466,7 +453,8 @@ public class EnemyOnScreen : MonoBehaviour
 
     public bool GetOnScreen(PlayerAvatar _player) => _player && OnScreenPlayers.Contains(_player);
 
-    // Every frame: which players see the creature. The local player counts only behind its own test.
+    // Every frame: which players see the creature. The local player counts only behind its own test, seen from
+    // this client's screen (the main camera) when there is one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator Logic()
     {
@@ -479,7 +467,7 @@ public class EnemyOnScreen : MonoBehaviour
                 if (player != PlayerAvatar.instance && Sees(player)) OnScreenPlayers.Add(player);
             if (PlayerAvatar.instance)
             {
-                OnScreenLocal = Sees(PlayerAvatar.instance);
+                OnScreenLocal = Sees(PlayerAvatar.instance, Camera.main ? Camera.main.transform : null);
                 if (OnScreenLocal) OnScreenPlayers.Add(PlayerAvatar.instance);
             }
             OnScreenAny = OnScreenPlayers.Count > 0;
@@ -487,10 +475,10 @@ public class EnemyOnScreen : MonoBehaviour
         }
     }
 
-    private bool Sees(PlayerAvatar player)
+    private bool Sees(PlayerAvatar player, Transform screen = null)
     {
-        if (!player || EnemyKit.Flag(player, "isDisabled")) return false;
-        var eye = player.PlayerVisionTarget && player.PlayerVisionTarget.VisionTransform ? player.PlayerVisionTarget.VisionTransform : player.transform;
+        if (!player || !screen && EnemyKit.Flag(player, "isDisabled")) return false;
+        var eye = screen ? screen : player.PlayerVisionTarget && player.PlayerVisionTarget.VisionTransform ? player.PlayerVisionTarget.VisionTransform : player.transform;
         var enemy = GetComponent<Enemy>();
         var toward = (enemy && enemy.CenterTransform ? enemy.CenterTransform.position : transform.position) - eye.position;
         var distance = toward.magnitude;
@@ -518,16 +506,16 @@ public class EnemyBangDirector : MonoBehaviour, IEnemyDirector
     public State currentState;
     public List<Vector3> destinations = new List<Vector3>();
     public List<MonoBehaviour> members = new List<MonoBehaviour>();
+    private bool leaveImpulse;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state)
-    {
-        currentState = _state;
-        if (_state == State.Leave) SetPosition(EnemyKit.LeavePoint(members));
-    }
+    public void UpdateState(State _state) { currentState = _state; leaveImpulse = _state == State.Leave; }
+
+    // A new Leave state picks the group's escape point on the director's next update, after the change is known.
+    private void Update() { if (leaveImpulse) { leaveImpulse = false; SetPosition(EnemyKit.LeavePoint(members)); } }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetPosition(Vector3 _position) => EnemyKit.GroupPosition(members, destinations, _position);
@@ -544,16 +532,16 @@ public class EnemyGnomeDirector : MonoBehaviour, IEnemyDirector
     public State currentState;
     public List<Vector3> destinations = new List<Vector3>();
     public List<MonoBehaviour> members = new List<MonoBehaviour>();
+    private bool leaveImpulse;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateState(State _state)
-    {
-        currentState = _state;
-        if (_state == State.Leave) SetPosition(EnemyKit.LeavePoint(members));
-    }
+    public void UpdateState(State _state) { currentState = _state; leaveImpulse = _state == State.Leave; }
+
+    // A new Leave state picks the group's escape point on the director's next update, after the change is known.
+    private void Update() { if (leaveImpulse) { leaveImpulse = false; SetPosition(EnemyKit.LeavePoint(members)); } }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetPosition(Vector3 _position) => EnemyKit.GroupPosition(members, destinations, _position);

@@ -228,9 +228,10 @@ public static class HostGame
 
     static void BuildMenu(string scene)
     {
-        var root = new GameObject("Menu", typeof(RectTransform));
+        // As in the host game, one screen canvas holds the game's HUD and the menu holder; the menu manager is apart.
+        var root = new GameObject("HUD Canvas", typeof(RectTransform));
         root.AddComponent<Canvas>();
-        var manager = root.AddComponent<MenuManager>();
+        var manager = new GameObject("Menu Manager").AddComponent<MenuManager>();
         var holder = Ui("Menu Holder", root.transform, 0f, 0f).AddComponent<MenuHolder>();
         var cursor = Ui("Menu Cursor", holder.transform, 0f, 0f);
         manager.cursor = cursor.AddComponent<MenuCursor>();
@@ -265,7 +266,7 @@ public static class HostGame
             Solid("Wall South", world, new Vector3(0f, 1.5f, -10f), new Vector3(20f, 3f, 0.3f));
             Solid("Wall East", world, new Vector3(10f, 1.5f, 0f), new Vector3(0.3f, 3f, 20f));
             Solid("Wall West", world, new Vector3(-10f, 1.5f, 0f), new Vector3(0.3f, 3f, 20f));
-            Solid("Wall Inner", world, new Vector3(-3f, 1.5f, 3f), new Vector3(8f, 3f, 0.3f));
+            Solid("Wall Inner", world, new Vector3(-4f, 1.5f, 3f), new Vector3(6f, 3f, 0.3f));
             var points = new[] { new Vector3(-7f, 0f, -7f), new Vector3(7f, 0f, -7f), new Vector3(-7f, 0f, 7f), new Vector3(7f, 0f, 7f), new Vector3(0f, 0f, 8f), new Vector3(8f, 0f, 0f), new Vector3(-8f, 0f, 0f) };
             for (int i = 0; i < points.Length; i++) Place<LevelPoint>("Level Point " + (i + 1), world, points[i]);
             Place<RoomVolume>("Room West", world, new Vector3(-5f, 1.5f, 0f)).size = new Vector3(10f, 3f, 20f);
@@ -275,8 +276,7 @@ public static class HostGame
         }
         Place<AudioSource>("Ambience Loop", world, Vector3.zero).gameObject.AddComponent<AmbienceLoop>();
         Place<LightManager>("Light Manager", world, Vector3.zero);
-        var hud = new GameObject("Game HUD", typeof(RectTransform));
-        hud.AddComponent<Canvas>();
+        var hud = Ui("Game HUD", MenuHolder.instance.transform.parent, 0f, 0f);
         Text(Ui("Health", hud.transform, -400f, -250f), "HEALTH 100");
     }
 
@@ -335,8 +335,7 @@ public static class HostGame
         follow.TargetPositionTransform = follow.TargetRotationTransform = camera.transform;
         listener.transform.SetPositionAndRotation(camera.transform.position, camera.transform.rotation);
         LightManager.instance.lightCullTarget = camera.transform;
-        var hud = Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == "Game HUD");
-        if (hud) avatar.playerHealth.hud = hud.GetComponentInChildren<TextMeshProUGUI>(true);
+        avatar.playerHealth.hud = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == "Health");
         return avatar;
     }
 
@@ -425,6 +424,8 @@ public static class HostGame
         }
         var standing = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None);
         if (standing.Length > 0 || itemsRoot) lines.Add("items standing: " + Names(standing.Select(a => a.item ? a.item.itemName : a.name).OrderBy(n => n)));
+        var hiddenItems = itemsRoot ? itemsRoot.GetComponentsInChildren<ItemAttributes>(true).Where(a => !a.gameObject.activeInHierarchy).ToList() : new List<ItemAttributes>();
+        if (hiddenItems.Count > 0) lines.Add("items hidden: " + Names(hiddenItems.Select(a => a.item ? a.item.itemName : a.name).OrderBy(n => n)));
         var shop = ShopManager.instance;
         if (shop) lines.Add($"shop pools: items [{Items(shop.potentialItems)}] consumables [{Items(shop.potentialItemConsumables)}] upgrades [{Items(shop.potentialItemUpgrades)}] health packs [{Items(shop.potentialItemHealthPacks)}] secret [{Items(shop.potentialSecretItems.Values.SelectMany(l => l))}]");
         if (ItemManager.instance && run && run.levelCurrent == run.levelLobby) lines.Add("purchased items: " + Items(ItemManager.instance.purchasedItems));

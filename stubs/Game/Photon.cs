@@ -80,7 +80,8 @@ namespace Photon.Pun
 
     public static class PhotonNetwork
     {
-        static readonly Player offlinePlayer = new Player(-1);
+        // Offline the local player is actor 1, as in the network library's offline room and as the host game lists it.
+        static readonly Player offlinePlayer = new Player(1);
         static readonly List<object> callbacks = new List<object>();
         internal static Room room;
         internal static int localActor;
@@ -98,7 +99,12 @@ namespace Photon.Pun
 
         public static void AddCallbackTarget(object target) { if (!callbacks.Contains(target)) callbacks.Add(target); }
         public static void RemoveCallbackTarget(object target) => callbacks.Remove(target);
-        public static void Destroy(GameObject target) => UnityEngine.Object.Destroy(target);
+        public static void Destroy(GameObject target)
+        {
+            var view = target ? target.GetComponent<PhotonView>() : null;
+            Engine.Print("network destroy " + (target ? target.name : "null") + " (view " + (view ? view.ViewID : 0) + ")");
+            UnityEngine.Object.Destroy(target);
+        }
 
         // Printed as `event CODE -> TARGETS: [payload...]`; nothing reaches the raiser.
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)

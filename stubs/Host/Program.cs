@@ -1,9 +1,10 @@
 // Stand-in for the host game's executable with its plug-in loader: loads every plug-in DLL in plugins/ as the loader
 // does, then plays the host's part from typed commands, one a line, from FILE or standard input (`#` starts a comment).
 // Input commands run their own frames: `key NAME[+NAME...] [FRAMES]` holds the key(s) and runs FRAMES frames (default 1),
-// so `key W 60` then `status` reads W held for one second; `mouse`, `click`, `press`, `menu` and `focus` each run one
-// frame. A key or button still down from the previous command is first released by one extra frame, so that each
-// command is a fresh press. `frames N` and `wait SECONDS` run more. Every line printed goes through Engine.Print.
+// so `key W 60` then `status` reads W held for one second; `mouse` runs its motion frame and two still frames; `click`,
+// `press`, `menu` and `focus` each run one frame. A key or button still down from the previous command is first
+// released by one extra frame, so that each command is a fresh press. `frames N` and `wait SECONDS` run more. Every
+// line printed goes through Engine.Print.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -178,6 +179,17 @@ static class Program
                 break;
             case "ai": Need(a, 3, 3); EnemyFactory.Ai(Int(a[1], int.MinValue, int.MaxValue), a[2]); break;
             case "noise": Need(a, 4, 4); HostGame.Noise(Vec(a, 1)); break;
+            case "hearing":
+                Need(a, 3, 3);
+                {
+                    int id = Int(a[1], int.MinValue, int.MaxValue);
+                    var hearing = Object.FindObjectsByType<EnemyStateInvestigate>(FindObjectsSortMode.None)
+                        .FirstOrDefault(h => h.GetComponent<PhotonView>() is PhotonView v && v && v.ViewID == id);
+                    if (!hearing) throw new Usage($"no creature {id} with hearing");
+                    hearing.rangeMultiplier = Float(a[2]);
+                    Engine.Print($"creature {id} hearing range multiplier {N(hearing.rangeMultiplier)}");
+                }
+                break;
             case "item": Need(a, 3); HostGame.AddItem(a[1], string.Join(" ", a.Skip(2))); break;
             case "hurt": Need(a, 2, 2); HostGame.Hurt(Int(a[1], 1, 99)); break;
             case "die": Need(a, 2, 2); HostGame.Die(Int(a[1], 1, 99)); break;
@@ -188,7 +200,8 @@ static class Program
                     Press(a[1].Split('+').Select(Control).ToArray(), frames);
                 }
                 break;
-            case "mouse": Need(a, 3, 3); InputState.MoveMouse(Float(a[1]), Float(a[2])); Engine.Frame(); break;
+            // The motion frame, then two still frames, so that input passed on about 30 times a second has gone out.
+            case "mouse": Need(a, 3, 3); InputState.MoveMouse(Float(a[1]), Float(a[2])); Engine.Frames(3); break;
             case "click":
                 Need(a, 2, 2);
                 if (a[1] != "left" && a[1] != "right") throw new Usage("click left|right");
@@ -237,8 +250,8 @@ static class Program
         int texts = 0;
         foreach (TextMeshProUGUI text in VisibleTexts())
         {
-            Button button = text.GetComponentInParent<Button>();
-            Engine.Print($"text \"{Flat(text.text)}\"{(button != null ? " [button]" : "")}{(button != null && Disabled(button) ? " [disabled]" : "")}");
+            Button button = ButtonOf(text);
+            Engine.Print($"text \"{Flat(text.text)}\"{(button != null ? " [button]" : "")}{(button != null && Disabled(button) ? " [disabled]" : "")}{Beside(text)}");
             texts++;
         }
         if (texts == 0) Engine.Print("texts: none");
@@ -289,6 +302,20 @@ static class Program
         return found;
     }
 
+    // A text is a button's when it is that button's label (its first text), not another text placed under it.
+    static Button ButtonOf(TextMeshProUGUI text)
+    {
+        Button button = text.GetComponentInParent<Button>();
+        return button != null && button.GetComponentInChildren<TextMeshProUGUI>(true) == text ? button : null;
+    }
+
+    // A text placed under another text (a badge beside a name) names that text.
+    static string Beside(TextMeshProUGUI text)
+    {
+        TextMeshProUGUI owner = text.transform.parent != null ? text.transform.parent.GetComponent<TextMeshProUGUI>() : null;
+        return owner != null ? $" beside \"{Flat(owner.text)}\"" : "";
+    }
+
     static bool Disabled(Button button) { MenuButton menuButton = button.GetComponent<MenuButton>(); return menuButton != null && menuButton.disabled; }
 
     // Holds the controls for `frames` frames and runs them; a control still down from the last command is first
@@ -311,7 +338,7 @@ static class Program
     static void Press(string label)
     {
         Button button = VisibleTexts().Where(t => t.text.Trim().Equals(label, StringComparison.OrdinalIgnoreCase))
-            .Select(t => t.GetComponentInParent<Button>()).FirstOrDefault(b => b != null);
+            .Select(ButtonOf).FirstOrDefault(b => b != null);
         if (button == null) throw new Usage($"no visible button reads \"{label}\"");
         if (Disabled(button)) { Engine.Print($"press: \"{label}\" is disabled"); return; }
         if (!button.Click()) Engine.Print($"press: \"{label}\" is not interactable");
@@ -337,8 +364,8 @@ static class Program
                 .Select(i => $"actor {teams[3 * i]} mob {teams[3 * i + 1]} epoch {teams[3 * i + 2]}")));
         foreach (string line in EnemyFactory.Status()) Engine.Print(line);
         foreach (string line in HostGame.Status()) Engine.Print(line);
-        foreach (TextMeshProUGUI text in VisibleTexts().Where(t => t.GetComponentInParent<Button>() == null))
-            Engine.Print($"screen text \"{Flat(text.text)}\"");
+        foreach (TextMeshProUGUI text in VisibleTexts().Where(t => ButtonOf(t) == null))
+            Engine.Print($"screen text \"{Flat(text.text)}\"{Beside(text)}");
     }
 
     static string RoomLine() => !PhotonNetwork.InRoom ? "room: offline"
