@@ -25,10 +25,10 @@ internal sealed class MonsterHud : System.IDisposable
         // Made on the first tick and kept across scenes, like the Session that owns it.
         if (!root)
         {
-            root = new GameObject("Monster PvP HUD");
+            root = new GameObject("Monster HUD");
             Object.DontDestroyOnLoad(root);
             Canvas = root.AddComponent<Canvas>();
-            var label = new GameObject("Monster PvP HUD text", typeof(RectTransform));
+            var label = new GameObject("Monster HUD text", typeof(RectTransform));
             label.transform.SetParent(root.transform, false);
             text = label.AddComponent<TextMeshProUGUI>();
             text.fontSize = 22;

@@ -142,7 +142,7 @@ static class Program
                 Need(a, 3);
                 {
                     InRoom();
-                    var payload = new List<object> { LocalVersion() ?? "repo-pvp/10", (byte)Int(a[2], 0, 255) };
+                    var payload = new List<object> { LocalVersion() ?? "", (byte)Int(a[2], 0, 255) };
                     payload.AddRange(a.Skip(3).Select(Arg));
                     PhotonStandIn.Deliver(Int(a[1], 1, 99), EventCode, payload.ToArray());
                 }

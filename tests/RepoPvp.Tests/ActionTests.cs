@@ -10,7 +10,7 @@ public class ActionTests : Play
     static void Level()
     {
         Host(2, "lobby");
-        Photon.Pun.PhotonStandIn.Player(2).CustomProperties["rpvp.version"] = "repo-pvp/10";
+        Photon.Pun.PhotonStandIn.Player(2).CustomProperties["rpvp.version"] = ControlRules.Protocol;
         Key("F8");
         Scene("level");
         HostGame.PlacePlayer(2, new Vector3(0, 0, 5));

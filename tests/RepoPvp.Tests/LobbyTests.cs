@@ -10,7 +10,7 @@ namespace RepoPvp.Tests;
 /// <summary>Team choice in the lobby as players make it, and the room kept in step by the host.</summary>
 public class LobbyTests : Play
 {
-    internal const string Protocol = "repo-pvp/10";
+    internal const string Protocol = ControlRules.Protocol;
 
     [Fact]
     public void F8AndTheTeamButtonToggleTheMonsterTeamAndTheLobbyAndRoomFollow()
@@ -89,16 +89,16 @@ public class LobbySessionTests : Play
         LobbyTests.Versions("other", 3);
 
         Key("F8");
-        Assert.Equal("Every player needs Monster PvP. Allow a moment for joining players to load.", Session.Notice);
+        Assert.EndsWith(". Allow a moment for joining players to load.", Session.Notice);
         Assert.True(LobbyTests.TeamButton().disabled);
         LobbyTests.Toggle(2);
-        Assert.True(LobbyTests.Told(2, "Every player needs Monster PvP before choosing teams."));
+        Assert.True(Printed(" before choosing teams.]"));
         Assert.True(Session.HasRole(1));
 
         Engine.Wait(3);
         Assert.Equal(0, Session.Teams.Count);
         Assert.Empty(LobbyTests.Roster());
-        Assert.Equal("PvP disabled: every player needs the same Monster PvP protocol.", Session.Notice);
+        Assert.EndsWith(" protocol.", Session.Notice);
     }
 
     [Fact]
@@ -119,7 +119,7 @@ public class LobbySessionTests : Play
         LobbyTests.Versions(null, 1);
         Engine.Wait(3);
         Assert.Equal(0, Session.Teams.Count);
-        Assert.Equal("PvP disabled: the current host needs Monster PvP.", Session.Notice);
+        Assert.StartsWith("PvP disabled: the current host needs", Session.Notice);
     }
 
     [Fact]

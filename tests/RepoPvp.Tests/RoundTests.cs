@@ -142,9 +142,9 @@ public class RoundTests : Play
 
         int sent = Engine.Printed.Count;
         Key("W", 60);
-        Assert.InRange(Engine.Printed.Skip(sent).Count(l => l.StartsWith($"event 181 -> master: [repo-pvp/10, 3, 3, {animal},") && l.EndsWith(", 0, 1, 0, 0]")), 26, 31);
+        Assert.InRange(Engine.Printed.Skip(sent).Count(l => l.StartsWith($"event 181 -> master: [{ControlRules.Protocol}, 3, 3, {animal},") && l.EndsWith(", 0, 1, 0, 0]")), 26, 31);
         Key("E");
-        Assert.Equal("event 181 -> master: [repo-pvp/10, 1]", Engine.Printed.Last(l => l.Contains("repo-pvp/10, 1]")));
+        Assert.Equal($"event 181 -> master: [{ControlRules.Protocol}, 1]", Engine.Printed.Last(l => l.EndsWith(", 1]")));
 
         PhotonStandIn.Depart(1);
         Engine.Frame();
@@ -168,7 +168,7 @@ public class RoundTests : Play
 
     private static void Compatible()
     {
-        foreach (var player in PhotonNetwork.CurrentRoom.Players.Values) player.CustomProperties["rpvp.version"] = "repo-pvp/10";
+        foreach (var player in PhotonNetwork.CurrentRoom.Players.Values) player.CustomProperties["rpvp.version"] = ControlRules.Protocol;
     }
 
     private Vector3 At(int id) => Creature(Session, id).Enemy.transform.position;

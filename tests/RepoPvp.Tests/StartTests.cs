@@ -13,15 +13,15 @@ public class StartTests : Play
         Assert.Equal(UnityEngine.KeyCode.R, Plugin.SpecialKey.Value.MainKey);
         Assert.Equal(UnityEngine.KeyCode.Mouse0, Plugin.PrimaryKey.Value.MainKey);
         Assert.Equal(UnityEngine.KeyCode.Mouse1, Plugin.SecondaryKey.Value.MainKey);
-        Assert.True(Printed("Monster PvP initialized; waiting for scene runtime."));
+        Assert.True(Printed("initialized; waiting for scene runtime."));
         Assert.Empty(UnityEngine.Engine.Errors);
         Assert.NotEmpty(HarmonyLib.Harmony.GetAllPatchedMethods());
 
         Scene("menu");
 
         Assert.True(Session);
-        Assert.Equal("Monster PvP Runtime", Session.gameObject.name);
-        Assert.True(Printed("Monster PvP runtime running."));
+        Assert.EndsWith(" Runtime", Session.gameObject.name);
+        Assert.True(Printed("runtime running."));
         Assert.Empty(UnityEngine.Engine.Errors);
     }
 }

@@ -28,7 +28,7 @@ public class ViewTests : Play
     {
         Host(2, "lobby");
         // The other player runs the plug-in too, as the host program has it.
-        PhotonStandIn.Player(2).CustomProperties["rpvp.version"] = "repo-pvp/10";
+        PhotonStandIn.Player(2).CustomProperties["rpvp.version"] = ControlRules.Protocol;
         Key("F8");
         Scene("level");
         HostGame.PlacePlayer(2, new Vector3(3f, 0f, -3f));
@@ -52,7 +52,7 @@ public class ViewTests : Play
         Assert.True(Vector3.Distance(new Vector3(0f, 1.5f, -3f), view.transform.position) < 0.01f);
         Assert.True(Vector3.Distance(new Vector3(6f, 24f, 0f), view.transform.eulerAngles) < 0.01f);
         Assert.Equal(80f, view.fieldOfView);
-        var hud = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "Monster PvP HUD text");
+        var hud = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "Monster HUD text");
         Assert.True(hud.GetComponentInParent<Canvas>().enabled);
         Assert.Equal(new[] { "Hunter", "Mouse0  Shoot" }, hud.text.Split('\n'));
 
