@@ -492,21 +492,26 @@ public class EnemyOnScreen : MonoBehaviour
 }
 
 // A director of a group kind (EnemyBang, EnemyGnome): the factory joins members through it.
-internal interface IEnemyDirector
+// The part the two group directors share; each declares its own state, setter and position call, which the
+// plug-in patches.
+public abstract class EnemyGroupDirector : MonoBehaviour
 {
-    int Join(MonoBehaviour member);
-    bool Has(string state);
-    void Set(string state);
+    public List<Vector3> destinations = new List<Vector3>();
+    public List<MonoBehaviour> members = new List<MonoBehaviour>();
+    protected bool leaveImpulse;
+
+    // A new Leave state picks the group's escape point on the director's next update, after the change is known.
+    private void Update() { if (leaveImpulse) { leaveImpulse = false; Place(EnemyKit.LeavePoint(members)); } }
+
+    protected abstract bool Place(Vector3 position);
+    internal int Join(MonoBehaviour member) => EnemyKit.Join(members, destinations, member);
 }
 
-public class EnemyBangDirector : MonoBehaviour, IEnemyDirector
+public class EnemyBangDirector : EnemyGroupDirector
 {
     public enum State { Idle, Roam, Investigate, AttackSet, Attack, Leave }
     public static EnemyBangDirector instance;
     public State currentState;
-    public List<Vector3> destinations = new List<Vector3>();
-    public List<MonoBehaviour> members = new List<MonoBehaviour>();
-    private bool leaveImpulse;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -514,25 +519,17 @@ public class EnemyBangDirector : MonoBehaviour, IEnemyDirector
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State _state) { currentState = _state; leaveImpulse = _state == State.Leave; }
 
-    // A new Leave state picks the group's escape point on the director's next update, after the change is known.
-    private void Update() { if (leaveImpulse) { leaveImpulse = false; SetPosition(EnemyKit.LeavePoint(members)); } }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetPosition(Vector3 _position) => EnemyKit.GroupPosition(members, destinations, _position);
 
-    int IEnemyDirector.Join(MonoBehaviour member) => EnemyKit.Join(members, destinations, member);
-    bool IEnemyDirector.Has(string state) => Enum.IsDefined(typeof(State), state);
-    void IEnemyDirector.Set(string state) => UpdateState((State)Enum.Parse(typeof(State), state));
+    protected override bool Place(Vector3 position) => SetPosition(position);
 }
 
-public class EnemyGnomeDirector : MonoBehaviour, IEnemyDirector
+public class EnemyGnomeDirector : EnemyGroupDirector
 {
     public enum State { Idle, Roam, Investigate, AttackSet, Attack, Leave }
     public static EnemyGnomeDirector instance;
     public State currentState;
-    public List<Vector3> destinations = new List<Vector3>();
-    public List<MonoBehaviour> members = new List<MonoBehaviour>();
-    private bool leaveImpulse;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -540,15 +537,10 @@ public class EnemyGnomeDirector : MonoBehaviour, IEnemyDirector
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State _state) { currentState = _state; leaveImpulse = _state == State.Leave; }
 
-    // A new Leave state picks the group's escape point on the director's next update, after the change is known.
-    private void Update() { if (leaveImpulse) { leaveImpulse = false; SetPosition(EnemyKit.LeavePoint(members)); } }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetPosition(Vector3 _position) => EnemyKit.GroupPosition(members, destinations, _position);
 
-    int IEnemyDirector.Join(MonoBehaviour member) => EnemyKit.Join(members, destinations, member);
-    bool IEnemyDirector.Has(string state) => Enum.IsDefined(typeof(State), state);
-    void IEnemyDirector.Set(string state) => UpdateState((State)Enum.Parse(typeof(State), state));
+    protected override bool Place(Vector3 position) => SetPosition(position);
 }
 
 public static class EnemyFactory
@@ -618,7 +610,7 @@ public static class EnemyFactory
         return id;
     }
 
-    private static IEnemyDirector Director(Type type)
+    private static EnemyGroupDirector Director(Type type)
     {
         if (type == typeof(EnemyBang))
             return EnemyBangDirector.instance ? EnemyBangDirector.instance : new GameObject("EnemyBangDirector").AddComponent<EnemyBangDirector>();
@@ -644,9 +636,9 @@ public static class EnemyFactory
         if (!enemy) { Engine.Print($"no creature {id}"); return; }
         var controller = EnemyKit.Controller(enemy);
         var kind = controller.GetType().Name;
-        var director = controller is EnemyBang ? (IEnemyDirector)EnemyBangDirector.instance : controller is EnemyGnome ? EnemyGnomeDirector.instance : null;
+        var director = controller is EnemyBang ? (EnemyGroupDirector)EnemyBangDirector.instance : controller is EnemyGnome ? EnemyGnomeDirector.instance : null;
         var asked = false;
-        if (director is MonoBehaviour d && d && director.Has(state)) { director.Set(state); asked = true; }
+        if (director && EnemyKit.HasState(director, state)) asked = EnemyKit.SetState(director, state);
         if (EnemyKit.HasState(controller, state)) asked = EnemyKit.SetState(controller, state) || asked;
         if (!asked) { Engine.Print($"creature {id} {kind} has no state {state}"); return; }
         var now = EnemyKit.State(controller);
