@@ -34,15 +34,6 @@ namespace UnityEngine.InputSystem
         public KeyControl aKey => this[Key.A];
         public KeyControl sKey => this[Key.S];
         public KeyControl dKey => this[Key.D];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl qKey => this[Key.Q];
-        public KeyControl rKey => this[Key.R];
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
     }
 
     public class Mouse

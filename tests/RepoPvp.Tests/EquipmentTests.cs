@@ -98,14 +98,3 @@ public class EquipmentTests : Play
         Assert.Equal(3, SemiFunc.PlayerGetList().Count); // filtered only inside the head query
     }
 }
-
-public class EquipmentRuleTests
-{
-    [Fact]
-    public void OnlyLaunchersAreExemptByStaffOnlyMeleeByHammerAndThePrefabPathCounts()
-    {
-        Assert.True(ItemRules.Blocked("gun", "Staff Gun", "x"));
-        Assert.False(ItemRules.Blocked("tool", "Hammer", "x"));
-        Assert.True(ItemRules.Blocked("cart", "Item", "Items/Item Cart Cannon"));
-    }
-}

@@ -193,5 +193,9 @@ public class ItemRulesTests
         Assert.True(ItemRules.Blocked("melee", "Sledge Hammer", "x"));
         Assert.False(ItemRules.Blocked("melee", "Inflatable Hammer", "x"));
         Assert.False(ItemRules.Blocked("melee", "Baseball Bat", "x"));
+        // "staff" exempts launchers only, "hammer" counts for melee only, and the prefab path alone can match.
+        Assert.True(ItemRules.Blocked("gun", "Staff Gun", "x"));
+        Assert.False(ItemRules.Blocked("tool", "Hammer", "x"));
+        Assert.True(ItemRules.Blocked("cart", "Item", "Items/Item Cart Cannon"));
     }
 }
