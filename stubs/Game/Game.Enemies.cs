@@ -49,11 +49,22 @@ internal static class EnemyKit
         return body ? body.transform.position : c.transform.position;
     }
 
-    // The player the creature's vision last reported.
+    // The player the creature's vision last reported; before it has reported one, the nearest survivor ahead within its
+    // vision distance.
     internal static PlayerAvatar Seen(Component c)
     {
         var vision = c.GetComponent<EnemyVision>();
-        return vision ? vision.onVisionTriggeredPlayer : null;
+        if (!vision || vision.onVisionTriggeredPlayer) return vision ? vision.onVisionTriggeredPlayer : null;
+        PlayerAvatar nearest = null;
+        var range = vision.VisionDistance;
+        foreach (var player in Survivors())
+        {
+            var toPlayer = player.transform.position - c.transform.position;
+            if (Vector3.Dot(c.transform.forward, toPlayer) <= 0f || toPlayer.magnitude > range) continue;
+            nearest = player;
+            range = toPlayer.magnitude;
+        }
+        return nearest;
     }
 
     internal static float Distance(Component c, PlayerAvatar player) =>
@@ -619,7 +630,7 @@ public static class EnemyFactory
         return null;
     }
 
-    private static Enemy Find(int id)
+    public static Enemy Find(int id)
     {
         foreach (var parent in spawned)
         {
@@ -643,6 +654,29 @@ public static class EnemyFactory
         if (!asked) { Engine.Print($"creature {id} {kind} has no state {state}"); return; }
         var now = EnemyKit.State(controller);
         Engine.Print($"ai {id} {kind} {state}: " + (now == state || !EnemyKit.HasState(controller, state) ? "done" : "refused, state=" + now));
+    }
+
+    // The creature's own AI calls a method by name, with default arguments: on its controller, else on the first of its
+    // components that declares it.
+    public static void Native(int id, string method)
+    {
+        var enemy = Find(id);
+        if (!enemy) { Engine.Print($"no creature {id}"); return; }
+        var controller = EnemyKit.Controller(enemy);
+        const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        MonoBehaviour target = controller;
+        var found = controller.GetType().GetMethod(method, all);
+        foreach (var component in enemy.GetComponentsInChildren<MonoBehaviour>(true))
+            if (found == null && (found = component.GetType().GetMethod(method, all | BindingFlags.DeclaredOnly)) != null) target = component;
+        if (found == null) { Engine.Print($"creature {id} {controller.GetType().Name} has no method {method}"); return; }
+        var parameters = found.GetParameters();
+        var arguments = new object[parameters.Length];
+        for (var i = 0; i < parameters.Length; i++)
+            arguments[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue
+                : parameters[i].ParameterType.IsValueType ? Activator.CreateInstance(parameters[i].ParameterType) : null;
+        var result = found.Invoke(target, arguments);
+        Engine.Print($"native {id} {target.GetType().Name}.{method}" + (found.ReturnType == typeof(void) ? "" : ": " + (result is bool b ? b ? "true" : "false" : result))
+                     + $", state={EnemyKit.State(controller)}");
     }
 
     public static IEnumerable<string> Status()

@@ -376,6 +376,31 @@ public static class HostGame
         MenuManager.instance.EscapeMenu(open);
     }
 
+    // What the game's own mouse reading answers now for a motion, as it reads it on the frame the motion arrives.
+    public static Vector2 GameMouse(Vector2 motion)
+    {
+        EnsurePersistent();
+        var delta = UnityEngine.InputSystem.Mouse.current.delta;
+        var before = delta.value;
+        delta.value = motion;
+        try { return new Vector2(InputManager.instance.GetMouseX(), InputManager.instance.GetMouseY()); }
+        finally { delta.value = before; }
+    }
+
+    public static void Chat(bool open)
+    {
+        EnsurePersistent();
+        ChatManager.instance.chatState = open ? ChatManager.ChatState.Active : ChatManager.ChatState.Inactive;
+    }
+
+    public static void GrabBeam(int actor, bool active)
+    {
+        var avatar = Avatar(actor);
+        if (!avatar) return;
+        avatar.physGrabber.physGrabBeamActive = active;
+        Engine.Print($"player {actor} grab beam {(active ? "on" : "off")}");
+    }
+
     public static bool GameKey(string inputKey)
     {
         EnsurePersistent();
@@ -384,10 +409,10 @@ public static class HostGame
         return InputManager.instance.KeyDown(key);
     }
 
-    // A plain sound plays at the point, and every creature whose hearing reaches it investigates.
-    public static void Noise(Vector3 position)
+    // A sound of the type plays at the point, and every creature whose hearing reaches it investigates.
+    public static void Noise(Vector3 position, AudioManager.AudioType type = AudioManager.AudioType.Default)
     {
-        new Sound { Name = "Noise", Type = AudioManager.AudioType.Default }.Play(position);
+        new Sound { Name = "Noise " + type, Type = type }.Play(position);
         foreach (var investigate in Object.FindObjectsByType<EnemyStateInvestigate>(FindObjectsSortMode.InstanceID))
             if (Vector3.Distance(investigate.transform.position, position) <= 30f * investigate.rangeMultiplier)
                 investigate.Set(position, false);

@@ -2,7 +2,7 @@
 // does, then plays the host's part from typed commands, one a line, from FILE or standard input (`#` starts a comment).
 // Input commands run their own frames: `key NAME[+NAME...] [FRAMES]` holds the key(s) and runs FRAMES frames (default 1),
 // so `key W 60` then `status` reads W held for one second; `mouse` runs its motion frame and two still frames; `click`,
-// `press`, `menu` and `focus` each run one frame. A key or button still down from the previous command is first
+// `press`, `menu`, `chat` and `focus` each run one frame. A key or button still down from the previous command is first
 // released by one extra frame, so that each command is a fresh press. `frames N` and `wait SECONDS` run more. Every
 // line printed goes through Engine.Print.
 using System;
@@ -25,6 +25,7 @@ static class Program
     const string VersionKey = "rpvp.version", TeamsKey = "rpvp.teams", ClockKey = "rpvp.clock";
     const byte EventCode = 181;
     static readonly Dictionary<int, string> versions = new(); // remote players' "rpvp.version" overrides (null = none)
+    static Vector2 motion; // the last `mouse` motion, which `gamemouse` reads as the game would on its frame
 
     sealed class Usage : Exception { public Usage(string message) : base(message) { } }
 
@@ -178,7 +179,22 @@ static class Program
                 Engine.Print($"enemy {EnemyFactory.Spawn(a[1], Vec(a, 2), a.Length > 5 ? a[5] : null)} {a[1]}");
                 break;
             case "ai": Need(a, 3, 3); EnemyFactory.Ai(Int(a[1], int.MinValue, int.MaxValue), a[2]); break;
-            case "noise": Need(a, 4, 4); HostGame.Noise(Vec(a, 1)); break;
+            case "despawn": Need(a, 2, 2); Creature(a[1]).GetComponentInParent<EnemyParent>().Despawn(); break;
+            case "respawn": Need(a, 2, 2); Creature(a[1]).GetComponentInParent<EnemyParent>().SpawnRPC(); break;
+            case "forceleave":
+                Need(a, 2, 2);
+                Engine.Print($"forceleave {a[1]}: {(SemiFunc.EnemyForceLeave(Creature(a[1])) ? "told to leave" : "not told")}");
+                break;
+            case "native": Need(a, 3, 3); EnemyFactory.Native(Int(a[1], int.MinValue, int.MaxValue), a[2]); break;
+            case "noise":
+                Need(a, 4, 5);
+                {
+                    var type = AudioManager.AudioType.Default;
+                    if (a.Length > 4 && !Enum.TryParse(a[4], true, out type))
+                        throw new Usage("sound types: " + string.Join(", ", Enum.GetNames(typeof(AudioManager.AudioType))));
+                    HostGame.Noise(Vec(a, 1), type);
+                }
+                break;
             case "hearing":
                 Need(a, 3, 3);
                 {
@@ -201,7 +217,7 @@ static class Program
                 }
                 break;
             // The motion frame, then two still frames, so that input passed on about 30 times a second has gone out.
-            case "mouse": Need(a, 3, 3); InputState.MoveMouse(Float(a[1]), Float(a[2])); Engine.Frames(3); break;
+            case "mouse": Need(a, 3, 3); motion = new Vector2(Float(a[1]), Float(a[2])); InputState.MoveMouse(motion.x, motion.y); Engine.Frames(3); break;
             case "click":
                 Need(a, 2, 2);
                 if (a[1] != "left" && a[1] != "right") throw new Usage("click left|right");
@@ -209,6 +225,15 @@ static class Program
                 break;
             case "press": Need(a, 2); Press(string.Join(" ", a.Skip(1))); break;
             case "gamekey": Need(a, 2, 2); Engine.Print($"gamekey {a[1]}: {(HostGame.GameKey(a[1]) ? "true" : "false")}"); break;
+            case "gamemouse":
+                Need(a, 1, 1);
+                {
+                    Vector2 read = HostGame.GameMouse(motion);
+                    Engine.Print($"gamemouse (motion {N(motion.x)}, {N(motion.y)}): x {N(read.x)} y {N(read.y)}");
+                }
+                break;
+            case "chat": Need(a, 2, 2); HostGame.Chat(OnOff(a[1], "open", "close")); Engine.Frame(); break;
+            case "grab": Need(a, 3, 3); HostGame.GrabBeam(Int(a[1], 1, 99), OnOff(a[2], "on", "off")); break;
             case "focus": Need(a, 2, 2); Engine.Focused = OnOff(a[1], "on", "off"); Engine.Frame(); break;
             case "menu": Need(a, 2, 2); HostGame.Menu(OnOff(a[1], "open", "close")); Engine.Frame(); break;
             case "frames": Need(a, 2, 2); Engine.Frames(Int(a[1], 0, 1000000)); break;
@@ -411,6 +436,12 @@ static class Program
         if (!float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) || float.IsNaN(v) || float.IsInfinity(v))
             throw new Usage($"not a number: {s}");
         return v;
+    }
+
+    static Enemy Creature(string id)
+    {
+        Enemy enemy = EnemyFactory.Find(Int(id, int.MinValue, int.MaxValue));
+        return enemy ? enemy : throw new Usage("no creature " + id);
     }
 
     static Vector3 Vec(string[] a, int at) => new(Float(a[at]), Float(a[at + 1]), Float(a[at + 2]));
