@@ -193,6 +193,13 @@ internal sealed class OutlineScene : IDisposable
         {
             this.nextScan = Time.unscaledTime + 1f;
             this.scene = UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None);
+            // Skinned renderers destroyed since the last scan give back their baked meshes.
+            foreach (var pair in new List<KeyValuePair<SkinnedMeshRenderer, Mesh>>(this.skins))
+            {
+                if (pair.Key) continue;
+                if (pair.Value) UnityEngine.Object.Destroy(pair.Value);
+                this.skins.Remove(pair.Key);
+            }
         }
 
         var planes = GeometryUtility.CalculateFrustumPlanes(this.camera);
