@@ -55,7 +55,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    balloonSamples[pilot.Actor]=new BalloonSample{Mob=pilot.Mob,Epoch=pilot.Epoch,State=state,Seconds=left,At=Time.unscaledTime,Sent=sent};
    // The host's own pilot reads the sample stored above, so no event is sent to itself. Samples
    // repeat every 0.25 s, so unreliable delivery is enough.
-   if(pilot.Actor!=LocalActor&&PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{"repo-pvp/10",(byte)8,pilot.Epoch,pilot.Mob,(byte)state,left,sent},new RaiseEventOptions{TargetActors=new[]{pilot.Actor}},SendOptions.SendUnreliable);
+   if(pilot.Actor!=LocalActor&&PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{ControlRules.Protocol,(byte)8,pilot.Epoch,pilot.Mob,(byte)state,left,sent},new RaiseEventOptions{TargetActors=new[]{pilot.Actor}},SendOptions.SendUnreliable);
   }
  }
  private void ReceiveBalloons(int epoch,int mob,byte state,float seconds,int sent)
@@ -176,7 +176,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
   bool inRoom=PhotonNetwork.InRoom;
   // On joining, advertise the protocol and allow 3 s for other players' versions to arrive before
   // enforcing compatibility.
-  if(inRoom!=inRoomLast){inRoomLast=inRoom;if(inRoom){compatibilityDeadline=Time.unscaledTime+3;PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable{["rpvp.version"]="repo-pvp/10"});ReadRoom();pendingRole=wantsRole;}else{Teams.Clear();bodies.Restore();view.Restore();Notice="Choose your team in the lobby.";}}
+  if(inRoom!=inRoomLast){inRoomLast=inRoom;if(inRoom){compatibilityDeadline=Time.unscaledTime+3;PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable{["rpvp.version"]=ControlRules.Protocol});ReadRoom();pendingRole=wantsRole;}else{Teams.Clear();bodies.Restore();view.Restore();Notice="Choose your team in the lobby.";}}
   // A client that has just become host drops every assignment it inherited, so each pilot is
   // cycled again from this host's scan.
   if(!IsHost)ReadRoom();else if(!hostLast&&inRoom){ReadRoom();foreach(Pilot staleOwner in Teams.Pilots)Assign(staleOwner,0);}
@@ -242,7 +242,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    if(Bindings.Pressed(Owner.NextKey.Value))Send(1,true);if(Bindings.Pressed(Owner.PreviousKey.Value))Send(2,true);
    if(Bindings.Pressed(Owner.SpecialKey.Value))
    {
-    if(IsHost)Special(LocalActor,Epoch,MobId);else Raise(new object[]{"repo-pvp/10",(byte)6,Epoch,MobId},true);
+    if(IsHost)Special(LocalActor,Epoch,MobId);else Raise(new object[]{ControlRules.Protocol,(byte)6,Epoch,MobId},true);
    }
    if(Bindings.Pressed(Owner.PrimaryKey.Value))SendAction(0);
    if(Bindings.Pressed(Owner.SecondaryKey.Value))SendAction(1);
@@ -256,7 +256,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    // that is not newer.
    nextSend=Time.unscaledTime+1f/30;
    if(IsHost)ReceiveInput(LocalActor,Epoch,MobId,++sequence,movement.x,movement.y,Yaw,Pitch);
-   else Raise(new object[]{"repo-pvp/10",(byte)3,Epoch,MobId,++sequence,movement.x,movement.y,Yaw,Pitch},false);
+   else Raise(new object[]{ControlRules.Protocol,(byte)3,Epoch,MobId,++sequence,movement.x,movement.y,Yaw,Pitch},false);
   }
  }
  private void CheckRoundFailure()
@@ -360,7 +360,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
  }
  private static bool HostCompatible()
  {
-  return PhotonNetwork.InRoom&&PhotonNetwork.MasterClient.CustomProperties["rpvp.version"] is string version&&version=="repo-pvp/10";
+  return PhotonNetwork.InRoom&&PhotonNetwork.MasterClient.CustomProperties["rpvp.version"] is string version&&version==ControlRules.Protocol;
  }
  private static bool RoomCompatible()
  {
@@ -368,13 +368,13 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
   foreach(Player player in PhotonNetwork.CurrentRoom.Players.Values)
   {
    string version=player.CustomProperties["rpvp.version"] as string;
-   if(version==null||version!="repo-pvp/10")return false;
+   if(version==null||version!=ControlRules.Protocol)return false;
   }
   return true;
  }
  private void Send(byte kind,bool reliable)
  {
-  if(IsHost)Command(LocalActor,kind);else Raise(new object[]{"repo-pvp/10",kind},reliable);
+  if(IsHost)Command(LocalActor,kind);else Raise(new object[]{ControlRules.Protocol,kind},reliable);
  }
  private void Raise(object[] payload,bool reliable)
  {
@@ -384,7 +384,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
  {
   int request=++actionSequence;
   if(IsHost)ReceiveAction(LocalActor,Epoch,MobId,request,action,Yaw,Pitch);
-  else Raise(new object[]{"repo-pvp/10",(byte)7,Epoch,MobId,request,action,Yaw,Pitch},true);
+  else Raise(new object[]{ControlRules.Protocol,(byte)7,Epoch,MobId,request,action,Yaw,Pitch},true);
  }
  internal bool ReceiveAction(int sender,int epoch,int mob,int request,byte action,float yaw,float pitch)
  {
@@ -478,12 +478,12 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
   // 350 degrees; preserve it rather than clamping that equivalent value off.
   return Mathf.Clamp(Mathf.DeltaAngle(0,monster.Eye.eulerAngles.x),-80,80);
  }
- private void Notify(int actor,string message){if(actor==LocalActor)ShowNotice(message);else if(PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{"repo-pvp/10",(byte)5,message},new RaiseEventOptions{TargetActors=new[]{actor}},SendOptions.SendReliable);}
+ private void Notify(int actor,string message){if(actor==LocalActor)ShowNotice(message);else if(PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{ControlRules.Protocol,(byte)5,message},new RaiseEventOptions{TargetActors=new[]{actor}},SendOptions.SendReliable);}
  private void Publish(){if(PhotonNetwork.InRoom&&PhotonNetwork.IsMasterClient)PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable{[StateProperty]=Teams.Snapshot(),[ClockProperty]=Teams.Clock});}
  public void OnEvent(EventData photonEvent)
  {
   // Any message without the protocol string and a byte kind is ignored.
-  if(photonEvent.Code!=EventCode||photonEvent.CustomData is not object[] data||data.Length<2||data[0] as string!="repo-pvp/10"||data[1] is not byte kind)return;
+  if(photonEvent.Code!=EventCode||photonEvent.CustomData is not object[] data||data.Length<2||data[0] as string!=ControlRules.Protocol||data[1] is not byte kind)return;
   // Notices are accepted only from the master client and only up to 180 characters.
   if(kind==5&&data.Length==3&&data[2] is string&&((string)data[2]).Length<=180&&PhotonNetwork.InRoom&&photonEvent.Sender==PhotonNetwork.MasterClient.ActorNumber){ShowNotice((string)data[2]);return;}
   // Sound echoes go only to that monster, not to every room member.
@@ -515,7 +515,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    // The host's own focused monster hears an echo for 2 s directly. Remote pilots get the send
    // time, so the remaining time can be computed on arrival.
    if(IsLocalMonster&&pilot==FocusedPilot)view.Heard(position,2);
-   else if(PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{"repo-pvp/10",(byte)4,pilot.Epoch,pilot.Mob,position,PhotonNetwork.ServerTimestamp},new RaiseEventOptions{TargetActors=new[]{pilot.Actor}},SendOptions.SendReliable);
+   else if(PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{ControlRules.Protocol,(byte)4,pilot.Epoch,pilot.Mob,position,PhotonNetwork.ServerTimestamp},new RaiseEventOptions{TargetActors=new[]{pilot.Actor}},SendOptions.SendReliable);
   }
  }
  internal void Retreat(Enemy enemy, bool despawned=false)
