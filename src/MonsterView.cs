@@ -353,7 +353,7 @@ namespace RepoPvp {
         }
 
         /// <summary>Forward a positioned human reveal to the outline pipeline.</summary>
-        internal void Heard(Vector3 position, float remaining = 2f) {
+        internal void Heard(Vector3 position, float remaining = ControlRules.EchoDuration) {
             outlines?.Heard(position, remaining);
         }
 

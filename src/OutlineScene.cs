@@ -87,7 +87,7 @@ internal sealed class OutlineScene : IDisposable
         this.soundMarker.SetIndices(indices.ToArray(), MeshTopology.Lines, 0);
     }
 
-    internal void Heard(Vector3 position, float remaining = 2f)
+    internal void Heard(Vector3 position, float remaining = ControlRules.EchoDuration)
     {
         Renderer[] target = null;
         // Only sources within 1.7 of the impact can claim it. Items are checked after players and
@@ -144,7 +144,7 @@ internal sealed class OutlineScene : IDisposable
             {
                 Position = position,
                 Renderers = target ?? [],
-                Until = Time.unscaledTime + Mathf.Min(remaining, 2f)
+                Until = Time.unscaledTime + Mathf.Min(remaining, ControlRules.EchoDuration)
             });
         }
 
@@ -241,9 +241,8 @@ internal sealed class OutlineScene : IDisposable
                     continue;
                 }
 
-                // 64 is 8 squared, so the pulse outlines only renderers whose bounds come within 8
-                // units.
-                if (renderer.bounds.SqrDistance(this.camera.transform.position) > 64f)
+                // The pulse outlines only renderers whose bounds come within its radius.
+                if (renderer.bounds.SqrDistance(this.camera.transform.position) > ControlRules.PulseRadius * ControlRules.PulseRadius)
                 {
                     continue;
                 }

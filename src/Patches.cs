@@ -295,7 +295,7 @@ internal static class PlayerControlPatches
         {
             // Input older than 0.35 s counts as none. With yaw 90 and MoveY 1, the input becomes
             // (1,0,0) in world space.
-            Vector3 input = Time.unscaledTime - pilot.LastInputAt <= 0.35f ? Quaternion.Euler(0f, pilot.Yaw, 0f) * new Vector3(pilot.MoveX, 0f, pilot.MoveY) : Vector3.zero;
+            Vector3 input = Time.unscaledTime - pilot.LastInputAt <= ControlRules.InputTimeout ? Quaternion.Euler(0f, pilot.Yaw, 0f) * new Vector3(pilot.MoveX, 0f, pilot.MoveY) : Vector3.zero;
             // The target is placed 10 units along the input at the native target's height. With no
             // input the target is the current position, so the duck stays put.
             float height = target.y; target = current + input * 10f; target.y = height;

@@ -325,7 +325,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
     // Retreat may have cycled this pilot to another monster, so look it up again.
     current=MonsterFor(pilot);if(current==null)continue;
     if(!current.Available||retreating.ContainsKey(pilot.Mob))Cycle(pilot,1);
-    else current.Steer(Time.unscaledTime-pilot.LastInputAt<=.35f?new Vector2(pilot.MoveX,pilot.MoveY):Vector2.zero,pilot.Yaw,Time.deltaTime);
+    else current.Steer(Time.unscaledTime-pilot.LastInputAt<=ControlRules.InputTimeout?new Vector2(pilot.MoveX,pilot.MoveY):Vector2.zero,pilot.Yaw,Time.deltaTime);
    }
   }
   bodies.Enforce();
@@ -514,7 +514,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    if(monster==null||monster.Enemy!=enemy||monster.Deaf)continue;
    // The host's own focused monster hears an echo for 2 s directly. Remote pilots get the send
    // time, so the remaining time can be computed on arrival.
-   if(IsLocalMonster&&pilot==FocusedPilot)view.Heard(position,2);
+   if(IsLocalMonster&&pilot==FocusedPilot)view.Heard(position,ControlRules.EchoDuration);
    else if(PhotonNetwork.InRoom)PhotonNetwork.RaiseEvent(EventCode,new object[]{ControlRules.Protocol,(byte)4,pilot.Epoch,pilot.Mob,position,PhotonNetwork.ServerTimestamp},new RaiseEventOptions{TargetActors=new[]{pilot.Actor}},SendOptions.SendReliable);
   }
  }
