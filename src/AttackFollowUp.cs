@@ -56,7 +56,7 @@ internal sealed class AttackFollowUp : MonoBehaviour
         try
         {
             // Removed only on success. A false result waits for the next attempt.
-            if (NativeActions.TryPerform(monster, 0, pilot.Yaw, pilot.Pitch, out _))
+            if (NativeActions.TryPerform(monster, ControlRules.Primary, pilot.Yaw, pilot.Pitch, out _))
                 Destroy(this);
         }
         catch (Exception exception)

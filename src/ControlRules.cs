@@ -137,7 +137,7 @@ internal static class ControlRules
     /// Only actions 0 and 1 exist. Move axes are fixed at zero so only the aim is checked.
     /// </summary>
     internal static bool ValidAction(byte action, float yaw, float pitch) =>
-        action <= 1 && ValidInput(0f, 0f, yaw, pitch);
+        action <= Secondary && ValidInput(0f, 0f, yaw, pitch);
 
     /// <summary>
     /// Wrap-safe ordering: incoming is newer when it is 1 to 2^31-1 steps ahead. Example: previous

@@ -244,8 +244,8 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    {
     if(IsHost)Special(LocalActor,Epoch,MobId);else Raise(new object[]{ControlRules.Protocol,(byte)6,Epoch,MobId},true);
    }
-   if(Bindings.Pressed(Owner.PrimaryKey.Value))SendAction(0);
-   if(Bindings.Pressed(Owner.SecondaryKey.Value))SendAction(1);
+   if(Bindings.Pressed(Owner.PrimaryKey.Value))SendAction(ControlRules.Primary);
+   if(Bindings.Pressed(Owner.SecondaryKey.Value))SendAction(ControlRules.Secondary);
   }
   // Yaw wraps within 0..360 and pitch stays within ±80 degrees, at 0.12 degrees per mouse unit.
   if(LookAllowed()){var mouse=Mouse.current;if(mouse!=null){var delta=mouse.delta.ReadValue();Yaw=Mathf.Repeat(Yaw+delta.x*.12f,360);Pitch=Mathf.Clamp(Pitch-delta.y*.12f,-80,80);}}
