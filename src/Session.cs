@@ -46,9 +46,9 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
   nextBalloonSample=Time.unscaledTime+0.25f;
   foreach(var pilot in Teams.Pilots)
   {
-   var m=MonsterFor(pilot);
-   if(!(m?.Controller is EnemyBirthdayBoy))continue;
-   var state=BirthdayBalloons.Read(m,out var left);
+   var monster=MonsterFor(pilot);
+   if(!(monster?.Controller is EnemyBirthdayBoy))continue;
+   var state=BirthdayBalloons.Read(monster,out var left);
    // ServerTimestamp is in milliseconds and wraps around, so it is only ever compared by
    // subtraction.
    int sent=PhotonNetwork.InRoom?PhotonNetwork.ServerTimestamp:0;
@@ -128,9 +128,9 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
  /// </summary>
  internal bool IsHost=>!PhotonNetwork.InRoom||PhotonNetwork.IsMasterClient;
  internal static int LocalActor=>PhotonNetwork.InRoom?PhotonNetwork.LocalPlayer.ActorNumber:1;
- internal static bool SceneChanging=>(bool)RunManager.instance&&(HandoffActive(RunManager.instance)||Restarting(RunManager.instance));
- internal static bool InArena=>(bool)RunManager.instance&&SemiFunc.RunIsArena();
- internal static bool InRound=>(bool)LevelGenerator.Instance&&LevelGenerator.Instance.Generated&&(bool)RunManager.instance&&!SceneChanging&&LevelGenerator.Instance.Level==RunManager.instance.levelCurrent&&GameDirector.instance&&!SemiFunc.MenuLevel()&&!SemiFunc.RunIsLobbyMenu()&&!SemiFunc.RunIsLobby()&&!SemiFunc.RunIsShop()&&!InArena;
+ internal static bool SceneChanging=>RunManager.instance&&(HandoffActive(RunManager.instance)||Restarting(RunManager.instance));
+ internal static bool InArena=>RunManager.instance&&SemiFunc.RunIsArena();
+ internal static bool InRound=>LevelGenerator.Instance&&LevelGenerator.Instance.Generated&&RunManager.instance&&!SceneChanging&&LevelGenerator.Instance.Level==RunManager.instance.levelCurrent&&GameDirector.instance&&!SemiFunc.MenuLevel()&&!SemiFunc.RunIsLobbyMenu()&&!SemiFunc.RunIsLobby()&&!SemiFunc.RunIsShop()&&!InArena;
  internal static bool Playing=>InRound&&(GameDirector.instance.currentState is GameDirector.gameState.Main or GameDirector.gameState.Run);
  internal MonsterView View=>view;
  internal bool OwnsBody(PlayerAvatar player)=>bodies!=null&&bodies.Owns(player);
@@ -297,7 +297,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
   {
    // A true entry clears once the monster is available and out of its retreat state. A false entry
    // waits for the group-retreat handling above.
-   if(!retreating.TryGetValue(monster.Id,out bool pathOnly))continue;
+   if(!retreating.TryGetValue(monster.Id,out bool confirmed))continue;
    // While a group retreat has no destination yet, each frame checks whether the plan was
    // superseded.
    if(pendingGroupDestinations.Contains(monster.Id)){GroupPlanChanged(monster.Kind,monster.GroupState);continue;}
@@ -313,7 +313,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
     continue;
    }
    if(ControlRules.IsRetreat(monster.State)||monster.GroupState=="Leave"||monster.RetreatRequested)retreating[monster.Id]=true;
-   else if(pathOnly&&monster.Available)retreating.Remove(monster.Id);
+   else if(confirmed&&monster.Available)retreating.Remove(monster.Id);
   }
   if(IsHost&&Playing)
   {
@@ -436,7 +436,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
    if(result==TeamChoice.Full){Notify(sender,MonsterCapacity==0?"Two players are needed for PvP.":"Monster team full.");return;}
    if(result==TeamChoice.Invalid)return;
    SyncFocus(actor,mob,epoch);Publish();
-   if(sender==LocalActor){wantsRole=HasRole(LocalActor);return;}
+   if(sender==LocalActor)wantsRole=HasRole(LocalActor);
    return;
   }
   // Team toggling is handled above at any time, but cycling monsters happens only during play.
@@ -493,7 +493,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
   // Host-bound kinds are accepted only from actors who are currently in the room.
   if(!IsHost||!PhotonNetwork.InRoom||!PhotonNetwork.CurrentRoom.Players.ContainsKey(photonEvent.Sender))return;
   if(data.Length==2&&kind<=2)Command(photonEvent.Sender,kind);
-  else if(kind==6&&data.Length==4&&data[2] is int e&&data[3] is int m)Special(photonEvent.Sender,e,m);
+  else if(kind==6&&data.Length==4&&data[2] is int specialEpoch&&data[3] is int specialMob)Special(photonEvent.Sender,specialEpoch,specialMob);
   else if(kind==7&&data.Length==8&&data[2] is int actionEpoch&&data[3] is int actionMob&&data[4] is int request&&data[5] is byte action&&data[6] is float actionYaw&&data[7] is float actionPitch)ReceiveAction(photonEvent.Sender,actionEpoch,actionMob,request,action,actionYaw,actionPitch);
   else if(kind==3&&data.Length==9&&data[2] is int epoch&&data[3] is int mob&&data[4] is int seq&&data[5] is float x&&data[6] is float y&&data[7] is float yaw&&data[8] is float pitch)ReceiveInput(photonEvent.Sender,epoch,mob,seq,x,y,yaw,pitch);
  }
