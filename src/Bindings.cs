@@ -1,8 +1,6 @@
 using System;
 using BepInEx.Configuration;
-using Photon.Pun;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace RepoPvp;
 

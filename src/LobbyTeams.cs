@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HarmonyLib;
 using Photon.Realtime;
 using TMPro;
 using UnityEngine;

@@ -186,10 +186,10 @@ internal sealed class Monster {
                 // For these kinds the destination is reissued only when no path is pending and the
                 // target moved more than 0.25 (0.0625 is 0.25 squared). This way steady input does
                 // not restart pathing every frame.
-                var remoteClimber = Controller is EnemySnatcher snatcher &&
+                var throttledPath = Controller is EnemySnatcher snatcher &&
                                     SpeciesControls.OnCeiling(snatcher) ||
                                     ControlRules.AutomaticStance(Kind) || Kind == "EnemyValuableThrower";
-                if (!remoteClimber || (!Agent.pathPending && (!Agent.hasPath ||
+                if (!throttledPath || (!Agent.pathPending && (!Agent.hasPath ||
                                                              (Agent.destination - sample.position).sqrMagnitude > 0.0625f))) {
                     Agent.SetDestination(sample.position);
                 }

@@ -1,4 +1,3 @@
-using ExitGames.Client.Photon;
 using HarmonyLib;
 using System;
 using System.Reflection;

@@ -189,10 +189,10 @@ internal static class NativeActions
                 if (visual && visual == player.playerAvatarVisuals) continue;
                 // When the survivor's parent is named PlayerAvatar, colliders under that parent
                 // count as the survivor, except equippable items.
-                var itemTransform = player.transform.parent;
-                if (itemTransform
-                    && itemTransform.name.StartsWith("PlayerAvatar", StringComparison.Ordinal)
-                    && hit.collider.transform.IsChildOf(itemTransform)
+                var avatarRoot = player.transform.parent;
+                if (avatarRoot
+                    && avatarRoot.name.StartsWith("PlayerAvatar", StringComparison.Ordinal)
+                    && hit.collider.transform.IsChildOf(avatarRoot)
                     && !hit.collider.GetComponentInParent<ItemEquippable>()) continue;
                 // && binds tighter than ||, so the tumble test and the isLocal test each form
                 // their own group. Any one of the four alternatives lets the hit pass as part of
@@ -577,8 +577,7 @@ internal static class NativeActions
                 {
                     return Result(SetState(m, "PlaceBalloon"), "Placing balloons.", out message);
                 }
-                var birthdayBoyTargetDistance = m.Vision.VisionDistance;
-                var boyTarget = Target(m, yaw, pitch, birthdayBoyTargetDistance);
+                var boyTarget = Target(m, yaw, pitch, m.Vision.VisionDistance);
                 if (!boyTarget)
                     return Result(false, "", out message, "Aim at a visible survivor.");
                 Call(m.Controller!, "UpdatePlayerTarget", boyTarget);
@@ -637,10 +636,10 @@ internal static class NativeActions
 
                 if (!Is(m, "Idle", "IdleBreaker", "Roam", "RoamFast", "Investigate", "InvestigateFast", "GotoPlayer")
                     || Jumping(m)) return false;
-                var pouncer = Target(m, yaw, pitch, 2f);
-                if (!pouncer) return Result(false, "", out message, "Move within two metres of a survivor.");
-                Call(m.Controller!, "UpdatePlayerTarget", pouncer);
-                return Result(NativeBool(m.Controller, "AttackSet", pouncer.transform.position),
+                var pounceTarget = Target(m, yaw, pitch, 2f);
+                if (!pounceTarget) return Result(false, "", out message, "Move within two metres of a survivor.");
+                Call(m.Controller!, "UpdatePlayerTarget", pounceTarget);
+                return Result(NativeBool(m.Controller, "AttackSet", pounceTarget.transform.position),
                     "Pouncing.", out message);
 
             case "EnemyHeartHugger":
@@ -692,13 +691,13 @@ internal static class NativeActions
                 if (!Is(m, "CeilingRoam") || Read<float>(m.Controller, "attackCooldownTimer") > 0f
                     || Read<bool>(m.Controller, "doLeave"))
                     return false;
-                var diver = Target(m, yaw, pitch, 20f);
-                if (!diver) return Result(false, "", out message, "Aim at a visible survivor while hidden from view.");
+                var diveTarget = Target(m, yaw, pitch, 20f);
+                if (!diveTarget) return Result(false, "", out message, "Aim at a visible survivor while hidden from view.");
                 var screen = m.Enemy.GetComponent<EnemyOnScreen>();
                 // A missing on-screen component does not block the dive.
                 if (screen && Read<bool>(screen, "OnScreenAny"))
                     return Result(false, "", out message, "Oogly cannot dive while being watched.");
-                Call(m.Controller!, "SetTarget", diver);
+                Call(m.Controller!, "SetTarget", diveTarget);
                 return Result(SetState(m, "PlayerSpotted"), "Preparing the dive.", out message);
             case "EnemyShadow":
                 if (action != ControlRules.Primary) break;
@@ -761,17 +760,17 @@ internal static class NativeActions
                 // If the range field is missing, 5 m is used.
                 var snatchRange = Read(m.Controller,
                     action == ControlRules.Secondary ? "defensiveAttackRange" : "tongueAttackRange", 5f);
-                var grabber = Target(m, yaw, pitch, snatchRange,
+                var snatchTarget = Target(m, yaw, pitch, snatchRange,
                     p => NativeBool(m.Controller, "TongueAttackWithinRange",
                         Call(m.Controller!, "PlayerPosition", p)!, snatchRange));
-                if (!grabber) return Result(false, "", out message, "Aim at a survivor within tongue range.");
+                if (!snatchTarget) return Result(false, "", out message, "Aim at a survivor within tongue range.");
                 // A retained ceiling target blocks switching to a different survivor.
                 if (NativeBool(m.Controller, "CeilingTargetRetained")
-                    && Read<PlayerAvatar>(m.Controller, "playerTarget") != grabber)
+                    && Read<PlayerAvatar>(m.Controller, "playerTarget") != snatchTarget)
                     return Result(false, "", out message, "Finish the current ceiling target interaction first.");
-                Call(m.Controller!, "SetPlayerTarget", grabber);
+                Call(m.Controller!, "SetPlayerTarget", snatchTarget);
                 if (action == ControlRules.Secondary)
-                    return Result(NativeBool(m.Controller, "TryStartDefensiveAttack", grabber),
+                    return Result(NativeBool(m.Controller, "TryStartDefensiveAttack", snatchTarget),
                         "Preparing a defensive strike.", out message);
                 // After setting the target, range is checked again against the target position
                 // using the tongue range.

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Photon.Pun;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AI;
@@ -223,8 +222,8 @@ namespace RepoPvp {
 
     [HarmonyPatch(typeof(EnemyTick))]
     internal sealed class TickEscape : MonoBehaviour {
-        private static readonly System.Reflection.MethodInfo Rotate = AccessTools.Method(typeof(EnemyTick), "RotationLogic");
-        private static readonly System.Reflection.MethodInfo SetState = AccessTools.Method(typeof(EnemyTick), "UpdateState");
+        private static readonly MethodInfo Rotate = AccessTools.Method(typeof(EnemyTick), "RotationLogic");
+        private static readonly MethodInfo SetState = AccessTools.Method(typeof(EnemyTick), "UpdateState");
         private static readonly AccessTools.FieldRef<EnemyRigidbody, float> NotMoving = AccessTools.FieldRefAccess<EnemyRigidbody, float>("notMovingTimer");
         private float startedAt, nextPlanAt;
         private bool started;
