@@ -62,7 +62,7 @@ public sealed class Session : MonoBehaviour, IOnEventCallback
  {
   // Only the local pilot's current monster and epoch are accepted. The state must be 0..4 and the
   // seconds finite and within 0..8.
-  if(!IsLocalMonster||epoch!=Epoch||mob==0||mob!=MobId||state>4||!ControlRules.Finite(seconds)||seconds<0||seconds>8)return;
+  if(!IsLocalMonster||epoch!=Epoch||mob==0||mob!=MobId||state>4||!ControlRules.Finite(seconds)||seconds<0||seconds>BirthdayBalloons.Recovery)return;
   // Reject samples more than 1.5 s old or stamped more than 0.25 s in the future, then treat
   // slight future stamps as zero age. The wrap-safe subtraction drops any sample not newer than
   // the one already held for this monster and epoch.
